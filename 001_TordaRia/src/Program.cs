@@ -236,7 +236,7 @@ namespace TordaRia
 
         private static string DownloadSetup(string url)
         {
-            var path = Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "MineDex");
+            var path = Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine) ?? Path.GetTempPath(), "MineDex");
             try
             {
                 using (WebClient wc = new WebClient())

@@ -287,7 +287,7 @@ namespace BrivaLio.Helper
                         try
                         {
                             var addr = IPAddress.Parse(server);
-                            var client = new DnsClient(new IPEndPoint(addr, 53), 1000);
+                            var client = new DnsClient(new DNS.Client.RequestResolver.UdpRequestResolver(new IPEndPoint(addr, 53), 1000));
 
                             if (addr.AddressFamily == AddressFamily.InterNetwork)
                                 return client.Lookup(host, t).Result;

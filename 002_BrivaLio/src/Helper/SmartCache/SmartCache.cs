@@ -84,8 +84,8 @@ namespace BrivaLio.Helper.SmartCache
 
         private static void RewriteConfig(Config config)
         {
-            BrivaLio.Configuration.ReCalculate(config);
-            config.SerializeConfig();
+            Configuration.ReCalculate(config);
+            Configuration.SerializeConfig(config);
         }
 
         private static void StartWebApiFollow()

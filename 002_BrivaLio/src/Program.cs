@@ -1,0 +1,60 @@
+using BrivaLio.Helper;
+using System.Linq;
+using System.ServiceProcess;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace BrivaLio
+{
+    static class Program
+    {
+        /// <summary>
+        /// Without arguments it runs as the service "BrivaLio". With arguments it runs the script
+        /// named by the first one and exits 0 when the script returned true, else 1.
+        /// </summary>
+        [System.STAThread]
+        static int Main(string[] args)
+        {
+            if (args.Length > 0)
+            {
+                return Script.Execute(args.ToList()) ? 0 : 1;
+            }
+
+            ServiceBase.Run(new BrivaLioService());
+            return 0;
+        }
+    }
+
+    /// <summary>
+    /// Starts the agent on an STA thread that then runs the Windows Forms message loop, so the
+    /// tray menu answers; stopping the service stops the agent and ends that loop.
+    /// </summary>
+    class BrivaLioService : ServiceBase
+    {
+        private Thread uiThread;
+
+        public BrivaLioService()
+        {
+            ServiceName = "BrivaLio";
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            uiThread = new Thread(() =>
+            {
+                Minedex.StartAsService();
+                Application.Run();
+            });
+            uiThread.SetApartmentState(ApartmentState.STA);
+            uiThread.Start();
+        }
+
+        protected override void OnStop()
+        {
+            Minedex.StopAsService();
+            Minedex.GetTrayBar().Clear();
+            Application.Exit();
+            uiThread.Join(5000);
+        }
+    }
+}
