@@ -1,4 +1,5 @@
 using BrivaLio.Helper;
+using System;
 using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
@@ -32,6 +33,7 @@ namespace BrivaLio
     class BrivaLioService : ServiceBase
     {
         private Thread uiThread;
+        private SynchronizationContext uiContext;
 
         public BrivaLioService()
         {
@@ -42,19 +44,26 @@ namespace BrivaLio
         {
             uiThread = new Thread(() =>
             {
+                uiContext = new WindowsFormsSynchronizationContext();
                 Minedex.StartAsService();
                 Application.Run();
             });
             uiThread.SetApartmentState(ApartmentState.STA);
+            uiThread.IsBackground = true;
             uiThread.Start();
         }
 
         protected override void OnStop()
         {
             Minedex.StopAsService();
-            Minedex.GetTrayBar().Clear();
-            Application.Exit();
+            uiContext.Send(_ =>
+            {
+                Minedex.GetTrayBar().Clear();
+                Application.ExitThread();
+            }, null);
             uiThread.Join(5000);
+            // A check still running would hold up the runtime's shutdown under mono-service.
+            Environment.Exit(0);
         }
     }
 }

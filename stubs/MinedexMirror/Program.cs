@@ -1,7 +1,7 @@
 // Stand-in for MinedexMirror.exe, the watchdog that BrivaLio's KeepAlive keeps running.
 // "launchselfandexit <pid>" starts a copy of itself that waits for process <pid> to end, and exits 0:
 // a Unix exit code cannot carry the copy's pid, so KeepAlive finds the copy by name on its next pass.
-// It never kills anything.
+// It never kills anything. The copy runs under the name MinedexMirror (see NamedRuntime.cs).
 using System;
 using System.Diagnostics;
 using System.Threading;
@@ -16,8 +16,8 @@ namespace MinedexMirror
             {
                 Process.Start(new ProcessStartInfo
                 {
-                    FileName = typeof(Program).Assembly.Location,
-                    Arguments = "watch " + args[1],
+                    FileName = NamedRuntime.Ensure("MinedexMirror"),
+                    Arguments = "\"" + NamedRuntime.Program + "\" watch " + args[1],
                     UseShellExecute = false,
                     RedirectStandardInput = true,
                     RedirectStandardOutput = true,

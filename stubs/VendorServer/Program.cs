@@ -165,30 +165,37 @@ app.Map("/ws", async context =>
     using var socket = await context.WebSockets.AcceptWebSocketAsync();
     Agent agent = null;
     var buffer = new byte[8192];
-    while (socket.State == WebSocketState.Open)
+    try
     {
-        var message = new MemoryStream();
-        WebSocketReceiveResult result;
-        do
+        while (socket.State == WebSocketState.Open)
         {
-            result = await socket.ReceiveAsync(buffer, CancellationToken.None);
-            message.Write(buffer, 0, result.Count);
-        }
-        while (!result.EndOfMessage && result.MessageType != WebSocketMessageType.Close);
-        if (result.MessageType == WebSocketMessageType.Close) break;
-        var text = Encoding.UTF8.GetString(message.ToArray());
-        lock (sync)
-        {
-            if (agent == null)
+            var message = new MemoryStream();
+            WebSocketReceiveResult result;
+            do
             {
-                // The first message authenticates: {"agentKey":<agent serial>,"type":"command"}.
-                var key = (JsonNode.Parse(text) as JsonObject)?["agentKey"]?.GetValue<string>();
-                agent = FindAgent(key);
-                if (agent == null) break;
-                agent.Socket = socket;
+                result = await socket.ReceiveAsync(buffer, CancellationToken.None);
+                message.Write(buffer, 0, result.Count);
             }
-            agent.Received.Add(text);
+            while (!result.EndOfMessage && result.MessageType != WebSocketMessageType.Close);
+            if (result.MessageType == WebSocketMessageType.Close) break;
+            var text = Encoding.UTF8.GetString(message.ToArray());
+            lock (sync)
+            {
+                if (agent == null)
+                {
+                    // The first message authenticates: {"agentKey":<agent serial>,"type":"command"}.
+                    var key = (JsonNode.Parse(text) as JsonObject)?["agentKey"]?.GetValue<string>();
+                    agent = FindAgent(key);
+                    if (agent == null) break;
+                    agent.Socket = socket;
+                }
+                agent.Received.Add(text);
+            }
         }
+    }
+    catch (WebSocketException)
+    {
+        // the agent went away without a close
     }
     if (agent != null && agent.Socket == socket) agent.Socket = null;
 });

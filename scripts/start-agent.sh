@@ -1,0 +1,47 @@
+#!/usr/bin/env bash
+# Starts BrivaLio as the README says: the vendor's server stand-in on 127.0.0.1:$PORT (portal folder
+# out/portal), a local resolver (dnsmasq on 127.0.0.1:53, answering *.localcheck.example), Xvfb on
+# :99 when no DISPLAY is set, and the service under mono-service in the foreground. A fresh
+# out/install/Config.json is pointed at this machine first. Ctrl-C or SIGTERM stops the service
+# (StopAsService) and then what this script started.
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+install=$root/out/install
+port=${PORT:-8090}
+pids=()
+stop() {
+  [ -n "${service:-}" ] && kill -TERM "$service" 2>/dev/null && wait "$service" || true
+  for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; done
+}
+trap stop EXIT INT TERM
+
+dotnet "$root/out/server/VendorServer.dll" --port "$port" --portal "$root/out/portal" &
+pids+=($!)
+if ! pgrep -x dnsmasq >/dev/null; then
+  dnsmasq --keep-in-foreground --no-resolv --no-hosts --listen-address=127.0.0.1 --bind-interfaces \
+    --address=/localcheck.example/127.0.0.1 &
+  pids+=($!)
+fi
+if [ -z "${DISPLAY:-}" ]; then
+  Xvfb :99 -screen 0 1024x768x24 &
+  pids+=($!)
+  export DISPLAY=:99
+fi
+
+# a fresh install gets a config that sends nothing off this machine
+if cmp -s "$root/002_BrivaLio/Config.json" "$install/Config.json"; then
+  sed -e "s|\"dnsservers\": \"[^\"]*\"|\"dnsservers\": \"127.0.0.1 ::1\"|" \
+      -e "s|\"dnsserverv4\": \"[^\"]*\"|\"dnsserverv4\": \"127.0.0.1\"|" \
+      -e "s|\"dnsserverv6\": \"[^\"]*\"|\"dnsserverv6\": \"::1\"|" \
+      -e "s|^{|{\n  \"override_api_url\": \"http://127.0.0.1:$port\",|" \
+      "$root/002_BrivaLio/Config.json" > "$install/Config.json"
+fi
+sleep 2
+
+# the service ends with Environment.Exit, which leaves mono-service's lock file behind
+lock=$root/out/BrivaLio.lock
+if [ -f "$lock" ] && ! kill -0 "$(cat "$lock")" 2>/dev/null; then rm -f "$lock"; fi
+cd "$install"
+MONO_IOMAP=all mono-service --no-daemon -l:"$lock" -m:BrivaLio BrivaLio.exe &
+service=$!
+wait "$service"
