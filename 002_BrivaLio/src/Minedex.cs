@@ -95,6 +95,7 @@ namespace BrivaLio
                 // config written right after already holds the box and client identity.
                 CheckApiRegister(true);
                 RewriteConfig(conf);
+                Helper.SmartCache.SmartCache.Start();
                 StartChecking();
                 GetTrayBar().Show();
                 GetTrayBar().SetSecured(conf);
@@ -130,6 +131,7 @@ namespace BrivaLio
                 }
             }
             ProcessManager.Stop();
+            Helper.SmartCache.SmartCache.Stop();
             GetTrayBar().ShowMsg("DNS Sense is stoping", 2000);
             GetTrayBar().SetSecured(null);
         }

@@ -302,7 +302,7 @@ namespace BrivaLio.Helper
 
                 string[] donttouches = config.DontTouchDomains.Split(',');
                 if (config.IsEnableLocalDedect == 1 && config.LocalDetectDomain != null)
-                    donttouches.Append(config.LocalDetectDomain);
+                    donttouches = donttouches.Append(config.LocalDetectDomain).ToArray();
 
                 foreach (string line in donttouches)
                 {

@@ -59,7 +59,7 @@ namespace BrivaLio.Helper.SmartCache
             work = false;
             CloseDb();
 
-            taskCheckWebApi.Wait();
+            taskCheckWebApi?.Wait();
 
         }
 
