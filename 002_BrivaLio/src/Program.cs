@@ -1,5 +1,6 @@
 using BrivaLio.Helper;
 using System;
+using System.IO;
 using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
@@ -18,6 +19,12 @@ namespace BrivaLio
         {
             if (args.Length > 0)
             {
+                // A script talks to the server that the installed config names, as the service does.
+                var config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Configuration.Filename);
+                if (File.Exists(config))
+                {
+                    Api.RecalculateUrlsFromConfig(Configuration.DeserializeConfigFromString(File.ReadAllText(config)));
+                }
                 return Script.Execute(args.ToList()) ? 0 : 1;
             }
 

@@ -3,7 +3,7 @@
 // served as /download/windows. It listens on 127.0.0.1 only and keeps its state in memory; every
 // answer is computed from that state. Plain admin calls under /admin show the state, set a box's or
 // an agent's settings, delete an agent and push a message (a script command, "ping") to a
-// connected agent.
+// connected agent or drop its websocket.
 // Usage: dotnet VendorServer.dll [--port 8090] [--portal <folder>]
 using System.Net;
 using System.Net.WebSockets;
@@ -154,6 +154,15 @@ app.MapPost("/admin/agent/{serial}/push", async (string serial, HttpRequest requ
     return Results.Ok();
 });
 
+// Drops the agent's websocket, as a server going away would.
+app.MapPost("/admin/agent/{serial}/close", (string serial) =>
+{
+    var socket = FindAgent(serial)?.Socket;
+    if (socket == null) return Results.NotFound();
+    socket.Abort();
+    return Results.Ok();
+});
+
 app.UseWebSockets();
 app.Map("/ws", async context =>
 {
@@ -193,9 +202,9 @@ app.Map("/ws", async context =>
             }
         }
     }
-    catch (WebSocketException)
+    catch (Exception)
     {
-        // the agent went away without a close
+        // the agent went away without a close, or the socket was dropped
     }
     if (agent != null && agent.Socket == socket) agent.Socket = null;
 });

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace BrivaLio.Helper
@@ -58,7 +59,12 @@ namespace BrivaLio.Helper
 
                         if (_keepAliveProcess != null)
                         {
-                            _keepAliveProcess.WaitForExit();
+                            // Polled: under Mono WaitForExit returns at once for a process that
+                            // this process did not start, and the loop would spin.
+                            while (!_keepAliveProcess.HasExited)
+                            {
+                                Thread.Sleep(1000);
+                            }
                         }
                     }
                     catch (Exception e)
@@ -93,8 +99,8 @@ namespace BrivaLio.Helper
             try
             {
                 work = false;
-                // Killing the watched process lets the blocked WaitForExit return, so the loop
-                // sees work == false and ends.
+                // Killing the watched process ends the wait for it, so the loop sees
+                // work == false and ends.
                 _keepAliveProcess?.Kill();
                 _keepAliveProcess = null;
             }
