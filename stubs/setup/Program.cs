@@ -26,7 +26,11 @@ namespace Setup
                 {
                     continue;
                 }
-                File.Copy(file, Path.Combine(target, name), true);
+                // a new file rather than new content in the old one, which a running program
+                // (the updater loads BrivaLio.exe) may have mapped
+                var destination = Path.Combine(target, name);
+                File.Delete(destination);
+                File.Copy(file, destination);
                 Console.WriteLine("installed " + name);
             }
             return 0;
