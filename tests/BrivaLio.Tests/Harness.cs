@@ -90,6 +90,8 @@ namespace BrivaLio.Tests
         /// <summary>Makes conf the in-process agent's Config.json and points Api at its server.</summary>
         public static Config Save(Config conf)
         {
+            // the first read of a process starts in off mode; take it before conf is written
+            Configuration.DeserializeConfig();
             Configuration.SerializeConfig(conf);
             Api.RecalculateUrlsFromConfig(conf);
             return Configuration.DeserializeConfig();
