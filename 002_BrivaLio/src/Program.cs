@@ -49,6 +49,9 @@ namespace BrivaLio
 
         protected override void OnStart(string[] args)
         {
+            // The checks, the pipe servers and their clients each hold a pool thread while they
+            // wait; without room for them a new pipe server starts only after its client gave up.
+            ThreadPool.SetMinThreads(64, 64);
             uiThread = new Thread(() =>
             {
                 uiContext = new WindowsFormsSynchronizationContext();
