@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Starts BrivaLio as the README says: the vendor's server stand-in on 127.0.0.1:$PORT (portal folder
+# Starts BrivaLio as the README says (installing Mono, Xvfb and dnsmasq and building first where
+# they are missing): the vendor's server stand-in on 127.0.0.1:$PORT (portal folder
 # out/portal), a local resolver (dnsmasq on 127.0.0.1:53, answering *.localcheck.example), Xvfb on
 # :99 when no DISPLAY is set, and the service under mono-service in the foreground. A fresh
 # out/install/Config.json is pointed at this machine first. Ctrl-C or SIGTERM stops the service
@@ -8,6 +9,15 @@ set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 install=$root/out/install
 port=${PORT:-8090}
+need=()
+command -v mono-service >/dev/null || need+=(mono-complete)
+command -v Xvfb >/dev/null || need+=(xvfb)
+command -v dnsmasq >/dev/null || need+=(dnsmasq)
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+[ -f "$install/BrivaLio.exe" ] || dotnet build "$root/Agent.sln" -nologo -v q
 pids=()
 stop() {
   [ -n "${service:-}" ] && kill -TERM "$service" 2>/dev/null && wait "$service" || true
