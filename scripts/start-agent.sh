@@ -2,8 +2,8 @@
 # Starts BrivaLio as the README says (installing Mono, Xvfb and dnsmasq and building first where
 # they are missing): the vendor's server stand-in on 127.0.0.1:$PORT (portal folder
 # out/portal), a local resolver (dnsmasq on 127.0.0.1:53, answering *.localcheck.example), Xvfb on
-# :99 when no DISPLAY is set, and the service under mono-service in the foreground. A fresh
-# out/install/Config.json is pointed at this machine first. Ctrl-C or SIGTERM stops the service
+# :99 when no DISPLAY is set, and the service under mono-service in the foreground. Each start
+# writes a fresh out/install/Config.json pointed at this machine. Ctrl-C or SIGTERM stops the service
 # (StopAsService) and then what this script started.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
@@ -38,14 +38,14 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99
 fi
 
-# a fresh install gets a config that sends nothing off this machine
-if cmp -s "$root/002_BrivaLio/Config.json" "$install/Config.json"; then
-  sed -e "s|\"dnsservers\": \"[^\"]*\"|\"dnsservers\": \"127.0.0.1 ::1\"|" \
-      -e "s|\"dnsserverv4\": \"[^\"]*\"|\"dnsserverv4\": \"127.0.0.1\"|" \
-      -e "s|\"dnsserverv6\": \"[^\"]*\"|\"dnsserverv6\": \"::1\"|" \
-      -e "s|^{|{\n  \"override_api_url\": \"http://127.0.0.1:$port\",|" \
-      "$root/002_BrivaLio/Config.json" > "$install/Config.json"
-fi
+# the stand-in keeps its state in memory, so each start begins as a fresh install whose config
+# sends nothing off this machine
+sed -e "s|\"dnsservers\": \"[^\"]*\"|\"dnsservers\": \"127.0.0.1 ::1\"|" \
+    -e "s|\"dnsserverv4\": \"[^\"]*\"|\"dnsserverv4\": \"127.0.0.1\"|" \
+    -e "s|\"dnsserverv6\": \"[^\"]*\"|\"dnsserverv6\": \"::1\"|" \
+    -e "s|^{|{\n  \"override_api_url\": \"http://127.0.0.1:$port\",|" \
+    "$root/002_BrivaLio/Config.json" > "$install/Config.json"
+rm -f "$install/Config.json.backup"
 sleep 2
 
 # the service ends with Environment.Exit, which leaves mono-service's lock file behind

@@ -49,6 +49,26 @@ namespace BrivaLio.Tests
         }
 
         [Fact]
+        public void StartWithoutAConfigLogsItAndDoesNothingMore()
+        {
+            var config = Path.Combine(Harness.Install, "Config.json");
+            Harness.Save(Harness.FreshConfig(server.Port));
+            File.Move(config, config + ".away");
+            File.Move(config + ".backup", config + ".backup.away");
+            try
+            {
+                var log = Harness.Logged(Minedex.StartAsService);
+
+                Assert.Equal("Config.json config file not found", log.Trim());
+            }
+            finally
+            {
+                File.Move(config + ".away", config);
+                File.Move(config + ".backup.away", config + ".backup");
+            }
+        }
+
+        [Fact]
         public void CheckConfBringsTheServersSettingsIntoTheFiles()
         {
             var conf = Registered();
