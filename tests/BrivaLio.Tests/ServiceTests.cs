@@ -155,6 +155,9 @@ namespace BrivaLio.Tests
             Assert.Equal("192.0.2.7", run.Config().DontTouchIps);
             Assert.Contains("dont_touch_ips=192.0.2.7\n", run.Temp("minedex.conf"));
             Assert.True(Harness.WaitFor(() => run.Engine().Length == 1 && run.Engine()[0] != engine, 30), run.Log);
+            // the engine's output is logged when it exits: the conf it was started with
+            Assert.Contains("Minedex process exited with", run.Log);
+            Assert.Contains("Temp/minedex.conf\ngroup_s=", run.Log);
         }
 
         static string Ipc(params string[] commands)
