@@ -31,7 +31,7 @@ namespace BrivaLio.Tests
             tray.Dispose();
         }
 
-        T Field<T>(string name) => (T)typeof(TrayBar).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
+        T Field<T>(string name, TrayBar of = null) => (T)typeof(TrayBar).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(of ?? tray);
 
         NotifyIcon Icon => Field<NotifyIcon>("notifyIcon");
 
@@ -77,10 +77,10 @@ namespace BrivaLio.Tests
             try
             {
                 Assert.True(Harness.WaitFor(() =>
-                    typeof(TrayBar).GetField("config", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(shown) is Config conf
+                    Field<Config>("config", shown) is Config conf
                     && Harness.Plain(conf.AgentSerial) == Harness.Plain(run.Config().AgentSerial), 15));
                 // this machine has no internet, so the service keeps protection off
-                Assert.Equal("MineDex is disabled (SC off)", ((NotifyIcon)typeof(TrayBar).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(shown)).Text);
+                Assert.Equal("MineDex is disabled (SC off)", Field<NotifyIcon>("notifyIcon", shown).Text);
             }
             finally
             {

@@ -94,7 +94,8 @@ namespace BrivaLio.Tests
 
                 File.Copy(Built("BrivaLio.exe"), Path.Combine(folder, "BrivaLio.exe"), true);
                 (code, output) = TordaRia(folder, server.Url);
-                Assert.Contains("Cloud version is:", output.Replace("The remote server returned an error: (404) Not Found.", "Cloud version is:"));
+                // without /rc the release folder is asked, and it has no version
+                Assert.Contains("The remote server returned an error: (404) Not Found.", output);
                 Assert.Equal("1.0.0", Installed(folder));
             }
         }
