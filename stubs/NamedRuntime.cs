@@ -1,10 +1,12 @@
 // Part of the stand-ins Minedex.exe and MinedexMirror.exe. Under Mono every managed program runs as
 // the runtime (mono-sgen), and that is the name that Process.ProcessName and GetProcessesByName see,
 // while the agent finds its DNS engine and its watchdog by name. A link to (or copy of) the runtime
-// named like the program, beside it, gives the process that name.
+// named like the program, beside it, gives the process that name. The process that started a
+// program, and only that one, names it after the runtime it launched, so the engine runs under its
+// name as a new process that its parent does not know (Become).
+using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 
 static class NamedRuntime
@@ -14,9 +16,6 @@ static class NamedRuntime
 
     [DllImport("libc")]
     static extern int chmod(string path, int mode);
-
-    [DllImport("libc")]
-    static extern int execv(string path, string[] argv);
 
     internal static string Program => typeof(NamedRuntime).Assembly.Location;
 
@@ -37,15 +36,16 @@ static class NamedRuntime
     }
 
     /// <summary>
-    /// Runs this program again in this process under the named runtime, keeping its id and its
-    /// standard streams; returns at once when it already runs under that name.
+    /// Runs this program again under the named runtime as a new process that keeps this one's
+    /// standard streams, and ends this one; returns at once when it already runs under that name.
     /// </summary>
     internal static void Become(string name, string[] args)
     {
         var copy = Ensure(name);
         if (Process.GetCurrentProcess().MainModule.FileName != copy)
         {
-            execv(copy, new[] { copy, Program }.Concat(args).Concat(new string[] { null }).ToArray());
+            Process.Start(new ProcessStartInfo(copy, "\"" + Program + "\" " + string.Join(" ", args)) { UseShellExecute = false });
+            Environment.Exit(0);
         }
     }
 }

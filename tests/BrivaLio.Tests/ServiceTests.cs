@@ -143,16 +143,17 @@ namespace BrivaLio.Tests
         }
 
         [Fact]
-        public void CheckConfFromTheCommandLineChangesTheFilesAndRestartsTheEngine()
+        public void PushedCheckConfChangesTheFilesAndRestartsTheEngine()
         {
-            Assert.True(Harness.WaitFor(() => run.Engine().Length == 1, 20));
+            var agent = Agent;
+            Assert.True(Harness.WaitFor(() => run.Engine().Length == 1 && (bool)run.Server.Agent(agent)["connected"], 60));
             var engine = run.Engine()[0];
             run.Server.Admin($"box/{Harness.Plain(run.Config().BoxSerial)}/conf", "{\"dont_touch_ips\":\"192.0.2.7\"}");
 
-            var (code, output) = Harness.Run("mono", "BrivaLio.exe checkconf", run.Install);
+            // the service's own check, as its periodic CheckApiConf runs it
+            run.Server.Admin($"agent/{agent}/push", "{\"type\":\"script\",\"command\":\"checkconf\"}");
 
-            Assert.Equal(0, code);
-            Assert.Equal("192.0.2.7", run.Config().DontTouchIps);
+            Assert.True(Harness.WaitFor(() => run.Config().DontTouchIps == "192.0.2.7", 20));
             Assert.Contains("dont_touch_ips=192.0.2.7\n", run.Temp("minedex.conf"));
             Assert.True(Harness.WaitFor(() => run.Engine().Length == 1 && run.Engine()[0] != engine, 30), run.Log);
             // the engine's output is logged when it exits: the conf it was started with
