@@ -29,7 +29,7 @@ namespace BrivaLio.Tests
         {
             // what the build put there, not what an earlier run left
             foreach (var file in Directory.GetFiles(Path.Combine(Harness.Root, "out", "install"))
-                .Where(x => new[] { ".exe", ".dll", ".config" }.Contains(Path.GetExtension(x))))
+                .Where(x => new[] { ".exe", ".dll", ".config", ".so" }.Contains(Path.GetExtension(x))))
             {
                 File.Copy(file, Path.Combine(Install, Path.GetFileName(file)), true);
             }
