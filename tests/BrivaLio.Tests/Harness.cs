@@ -179,6 +179,7 @@ namespace BrivaLio.Tests
             process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {Port} --portal \"{Portal}\"") { UseShellExecute = false });
             if (!Harness.WaitFor(() => State() != null, 60))
             {
+                Dispose();
                 throw new TimeoutException("the stand-in server did not start");
             }
         }

@@ -47,6 +47,8 @@ namespace BrivaLio.Tests
             Service.BeginErrorReadLine();
             if (!Harness.WaitFor(() => Service.HasExited || (Config().AgentSerial != "00000" && Engine().Length > 0), 90) || Service.HasExited)
             {
+                // xunit does not dispose a fixture whose constructor threw
+                Dispose();
                 throw new TimeoutException("the service did not register:\n" + Log);
             }
         }
