@@ -15,7 +15,7 @@ cd "$root"
 dotnet build Agent.sln -nologo -v q
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 set +e
-MONO_IOMAP=all xvfb-run -a -s "-screen 0 1024x768x24" mono --debug "$runner" tests/BrivaLio.Tests/bin/Debug/BrivaLio.Tests.dll \
+MONO_IOMAP=all xvfb-run -a -s "-screen 0 1024x768x24 -noreset" mono --debug "$runner" tests/BrivaLio.Tests/bin/Debug/BrivaLio.Tests.dll \
   -parallel none -noshadow "$@" 2>&1 | tee out/test.log
 code=${PIPESTATUS[0]}
 set -e
