@@ -66,7 +66,7 @@ namespace TordaRia
                         var currentVersion = Version.Parse(current);
                         Info("Current version is:" + current);
                         //get web version
-                        var web = GetWebVersion(checkUrl+ "/version.txt").Replace("\n","");
+                        var web = GetWebVersion(checkUrl+ "/version.txt").Trim();
                         var webVersion = Version.Parse(web);
                        
                         Info("Cloud version is:" + web);
@@ -169,6 +169,11 @@ namespace TordaRia
 
                                     exitCode = proc.ExitCode;
                                 }
+                                //remove the installed package, so the next run does not install it again
+                                if (exitCode == 0)
+                                {
+                                    File.Delete(zip);
+                                }
                             }
                         }
                     }
@@ -220,7 +225,7 @@ namespace TordaRia
         {
             var filePath = Path.Combine(folder, "BrivaLio.exe");
             Debug(filePath);
-            var name = Assembly.LoadFile(filePath).GetName();
+            var name = AssemblyName.GetAssemblyName(filePath);
             var current = name.Version.Major.ToString() + "." + name.Version.Minor.ToString() + "." + name.Version.Build.ToString();
             return current;
         }

@@ -27,7 +27,7 @@ namespace Setup
                     continue;
                 }
                 // a new file rather than new content in the old one, which a running program
-                // (the updater loads BrivaLio.exe) may have mapped
+                // (the service runs BrivaLio.exe) may have mapped
                 var destination = Path.Combine(target, name);
                 File.Delete(destination);
                 File.Copy(file, destination);

@@ -92,6 +92,11 @@ namespace BrivaLio.Tests
                 Assert.Contains("Check url overrided:" + server.Url + "/download/windows/rc\n", output);
                 Assert.Equal("0.9.0", Installed(folder));
 
+                // a version file with Windows line ends names the same version
+                File.WriteAllText(Path.Combine(server.Portal, "rc", "version.txt"), "0.9.0\r\n");
+                (code, output) = TordaRia(folder, server.Url + " /rc");
+                Assert.Contains("Current version 0.9.0 is newer than 0.9.0, ignoring update package", output);
+
                 File.Copy(Built("BrivaLio.exe"), Path.Combine(folder, "BrivaLio.exe"), true);
                 (code, output) = TordaRia(folder, server.Url);
                 // without /rc the release folder is asked, and it has no version
@@ -106,7 +111,8 @@ namespace BrivaLio.Tests
             using (var server = new StandIn())
             {
                 var folder = InstallFolder();
-                Package(Path.Combine(folder, "Temp", "Update", "manual.zip"), "1.2.0", "manual.txt");
+                var zip = Path.Combine(folder, "Temp", "Update", "manual.zip");
+                Package(zip, "1.2.0", "manual.txt");
 
                 var (code, output) = TordaRia(folder, server.Url);
 
@@ -114,6 +120,8 @@ namespace BrivaLio.Tests
                 Assert.Equal(0, code);
                 Assert.Equal("1.2.0", Installed(folder));
                 Assert.True(File.Exists(Path.Combine(folder, "manual.txt")));
+                // installed once, not again on the next run
+                Assert.False(File.Exists(zip));
             }
         }
 
