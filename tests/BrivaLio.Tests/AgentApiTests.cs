@@ -5,6 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BrivaLio.Tests
@@ -207,6 +210,22 @@ namespace BrivaLio.Tests
             Assert.Equal(0, code);
             Assert.Null(server.Agent(agent));
             Assert.Contains(conf.AgentSerial, File.ReadAllText(Path.Combine(Harness.Install, "Config.json")));
+        }
+
+        [Fact]
+        public void AStopWhileTheWebsocketReadsItsConfigEndsTheLoop()
+        {
+            Registered();
+            var config = (Mutex)typeof(Configuration).GetField("mutex", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            config.WaitOne();
+            WebSocketListener.Start();
+            Thread.Sleep(1000);
+            var stop = Task.Run(() => WebSocketListener.Stop());
+            Thread.Sleep(1000);
+            // the loop goes on to connect, after the stop
+            config.ReleaseMutex();
+
+            Assert.True(stop.Wait(10000));
         }
 
         [Fact]

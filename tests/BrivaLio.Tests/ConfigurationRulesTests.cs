@@ -97,6 +97,12 @@ namespace BrivaLio.Tests
             Assert.DoesNotContain("forward resolver.example", server);
             Assert.Contains("forward . 203.0.113.99 {", server);
             Assert.Contains("use_ssl_blockpage_ips 192.0.2.81 192.0.2.82", server);
+
+            // SSL block pages on with no list of their addresses, as an empty line reads back
+            conf.SSLBlockPageIps = null;
+            Configuration.WriteMinedexConfig(conf);
+            Assert.Null(Configuration.ReadMinedexConfig().SSLBlockPageIps);
+            Assert.Contains("blockpage_ips 192.0.2.80\r\n        use_ssl_blockpage_ips \n", File.ReadAllText(Path.Combine(Harness.Install, "Temp", "server.conf")));
         }
 
         [Fact]

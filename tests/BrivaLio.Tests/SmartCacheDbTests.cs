@@ -120,6 +120,7 @@ namespace BrivaLio.Tests
         [Fact]
         public void QueuedSqlIsReadInOrderAndDeletedBelowAnId()
         {
+            Assert.Equal(0, db.GetMaxSmartCacheSql());
             db.RawSql("insert into SmartCacheSql (sql) values ('one'),('two'),('three')");
 
             Assert.Equal(3, db.GetMaxSmartCacheSql());

@@ -100,6 +100,8 @@ namespace BrivaLio.Helper
                                 Logger.Info("Loading backuped temp Config.json");
                                 cachedItem = JsonConvert.DeserializeObject<Config>(File.ReadAllText(
                                     Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", Filename)));
+                                if (cachedItem == null)
+                                    throw new Exception();
                             }
                             catch (Exception tempException)
                             {
@@ -341,8 +343,8 @@ cache {
                 var blockingConfig = "";
                 if (config.IsEnableSslBlockPage)
                 {
-                    blockingConfig = "blockpage_ips " + string.Join(" ", config.BlockPageIps) + "\r\n        " +
-                        "use_ssl_blockpage_ips " + string.Join(" ", config.SSLBlockPageIps);
+                    blockingConfig = "blockpage_ips " + string.Join(" ", config.BlockPageIps ?? new List<string>()) + "\r\n        " +
+                        "use_ssl_blockpage_ips " + string.Join(" ", config.SSLBlockPageIps ?? new List<string>());
                 }
 
                 var data = $@".:5351 {{

@@ -48,7 +48,8 @@ namespace BrivaLio.Helper
                     }
                 }
 
-                System.Threading.Thread.Sleep(retryCnt * retryCnt * 1000);
+                if (i + 1 < retryCnt)
+                    System.Threading.Thread.Sleep(retryCnt * retryCnt * 1000);
             }
 
             return false;

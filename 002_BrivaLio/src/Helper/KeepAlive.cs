@@ -21,9 +21,9 @@ namespace BrivaLio.Helper
 
         internal static void Start()
         {
+            work = true;
             Task.Run(() =>
             {
-                work = true;
                 while (work)
                 {
                     try

@@ -22,8 +22,8 @@ namespace BrivaLio.Helper
         private static string WebSocketUrl = ConfigurationManager.AppSettings["WebSocketUrl"];
 
         /// <summary>
-        /// Only the first call starts the loop. Later calls only set work, and their url is not
-        /// used.
+        /// Only the first call after start or Stop starts the loop. Later calls only set work, and
+        /// their url is not used.
         /// </summary>
         internal static void Start(string url = null)
         {
@@ -58,7 +58,8 @@ namespace BrivaLio.Helper
                             using (WatsonWsClient ws = new WatsonWsClient(new Uri(appUrl)))
                             {
                                 // Reset for each connection, so the WaitOne below blocks until
-                                // this connection's disconnect or Stop.
+                                // this connection's disconnect or Stop. A Stop that came before
+                                // the reset is seen through work.
                                 stopEvent.Reset();
                                 ws.MessageReceived += (sender, e) =>
                                 {
@@ -105,7 +106,8 @@ namespace BrivaLio.Helper
                                 ws.Start();
                                 // Blocks until disconnect or Stop. Taking the mutex afterwards
                                 // lets a message in progress finish before ws is disposed.
-                                stopEvent.WaitOne();
+                                if (work)
+                                    stopEvent.WaitOne();
                                 safeThread.WaitOne();
                                 safeThread.ReleaseMutex();
                             }
@@ -163,6 +165,7 @@ namespace BrivaLio.Helper
                 if (waitTask != null)
                 {
                     waitTask.Wait();
+                    waitTask = null;
                 }
             }
             catch (Exception e)

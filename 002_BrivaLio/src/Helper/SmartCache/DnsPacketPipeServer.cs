@@ -36,7 +36,7 @@ namespace BrivaLio.Helper.SmartCache
 
             cts.Cancel();
 
-            taskDnsPacket.Wait();
+            taskDnsPacket?.Wait();
         }
 
         CancellationTokenSource cts;

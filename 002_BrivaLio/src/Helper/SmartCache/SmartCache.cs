@@ -57,9 +57,10 @@ namespace BrivaLio.Helper.SmartCache
         public static void Stop()
         {
             work = false;
-            CloseDb();
-
             taskCheckWebApi?.Wait();
+            dnsPacketPipeServer.Stop();
+
+            CloseDb();
 
         }
 

@@ -420,14 +420,15 @@ namespace BrivaLio.Helper.SmartCache
                 SQLiteDataReader sql = command.ExecuteReader();
 
                 long max = 0;
-                // max(id) over an empty table yields one null row, and GetInt64 on it throws
-                // rather than returning 0.
+                // max(id) over an empty table yields one null row, which leaves max at 0.
                 while (sql.Read())
                 {
-                    max = sql.GetInt64(0);
+                    if (!sql.IsDBNull(0))
+                        max = sql.GetInt64(0);
                 }
 
                 sql.Read();
+                sql.Close();
                 return max;
             }
         }
