@@ -22,8 +22,8 @@ namespace BrivaLio.Helper
         private static string WebSocketUrl = ConfigurationManager.AppSettings["WebSocketUrl"];
 
         /// <summary>
-        /// Only the first call after start or Stop starts the loop. Later calls only set work, and
-        /// their url is not used.
+        /// Only the first call, and the first after a Stop, starts the loop. Later calls only set
+        /// work, and their url is not used.
         /// </summary>
         internal static void Start(string url = null)
         {
