@@ -44,7 +44,7 @@ sed -e "s|\"dnsservers\": \"[^\"]*\"|\"dnsservers\": \"127.0.0.1 ::1\"|" \
     -e "s|\"dnsserverv4\": \"[^\"]*\"|\"dnsserverv4\": \"127.0.0.1\"|" \
     -e "s|\"dnsserverv6\": \"[^\"]*\"|\"dnsserverv6\": \"::1\"|" \
     -e "s|^{|{\n  \"override_api_url\": \"http://127.0.0.1:$port\",|" \
-    "$root/002_BrivaLio/Config.json" > "$install/Config.json"
+    "$root/BrivaLio/Config.json" > "$install/Config.json"
 rm -f "$install/Config.json.backup"
 sleep 2
 

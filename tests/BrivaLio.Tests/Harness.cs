@@ -78,7 +78,7 @@ namespace BrivaLio.Tests
         /// <summary>The shipped Config.json of a new install, pointed at the stand-in and this machine.</summary>
         public static Config FreshConfig(int port)
         {
-            var conf = JsonConvert.DeserializeObject<Config>(File.ReadAllText(Path.Combine(Root, "002_BrivaLio", "Config.json")));
+            var conf = JsonConvert.DeserializeObject<Config>(File.ReadAllText(Path.Combine(Root, "BrivaLio", "Config.json")));
             conf.BoxUUID = Guid.NewGuid().ToString("N");
             conf.OverrideApiUrl = "http://127.0.0.1:" + port;
             conf.Dnsservers = "127.0.0.1";
