@@ -39,11 +39,11 @@ namespace BrivaLio
 
         static DateTime lastSmartCacheCheck = DateTime.MinValue;
 
-        static bool allwaysCheckRomaingClientRegisterOnStartup = false;
+        static bool checkedRoamingClientRegisterOnStartup = false;
 
         static int lastVersionCheckMinutes = 240;
 
-        static bool allwaysCheckRomaingClientAgentOnStartup = false;
+        static bool checkedRoamingClientAgentOnStartup = false;
 
         static bool checkDnsServerByPass = false;
 
@@ -189,7 +189,7 @@ namespace BrivaLio
                     // The negated flag makes this branch run on the first check after start or
                     // after Reregister, even when a MAC is already stored. After that, only an
                     // empty or broadcast MAC triggers a new client.
-                    if (string.IsNullOrEmpty(config.Mac) || config.Mac == "ff:ff:ff:ff:ff:ff" || !allwaysCheckRomaingClientRegisterOnStartup)
+                    if (string.IsNullOrEmpty(config.Mac) || config.Mac == "ff:ff:ff:ff:ff:ff" || !checkedRoamingClientRegisterOnStartup)
                     {
                         Logger.Info("Creating new client..");
                         (string, string) creationRsp = Api.CreateNewRomaingClient(config);
@@ -200,7 +200,7 @@ namespace BrivaLio
                         RewriteConfig(config);
                         // Set only after CreateNewRomaingClient succeeds. If it throws, the catch
                         // returns false and the next check one minute later tries again.
-                        allwaysCheckRomaingClientRegisterOnStartup = true;
+                        checkedRoamingClientRegisterOnStartup = true;
                     }
                     Logger.Info("finished register check");
                     return true;
@@ -372,13 +372,13 @@ namespace BrivaLio
                     // As with register, the agent lookup runs once after every start or Reregister
                     // regardless of the stored serial. hasConfCh is set even when the response
                     // carries no serial, so the config is rewritten anyway.
-                    if (string.IsNullOrEmpty(conf.AgentSerial) || conf.AgentSerial == "00000" || !allwaysCheckRomaingClientAgentOnStartup)
+                    if (string.IsNullOrEmpty(conf.AgentSerial) || conf.AgentSerial == "00000" || !checkedRoamingClientAgentOnStartup)
                     {
                         var agentinfo = Api.GetBoxAgent(conf);
                         if (agentinfo != null && !string.IsNullOrEmpty(agentinfo.AgentSerial))
                             conf.AgentSerial = Protector.ProtectBase64(agentinfo.AgentSerial);
                         hasConfCh = true;
-                        allwaysCheckRomaingClientAgentOnStartup = true;
+                        checkedRoamingClientAgentOnStartup = true;
                     }
 
                     var confrsp = Api.GetBoxConf(conf);
@@ -576,7 +576,7 @@ namespace BrivaLio
                         Logger.Info("local network is true, no need");
                         return true;
                     }
-                    var isInternetAvailable = DnsServer.HasInternetConnectionAsync(3);
+                    var isInternetAvailable = DnsServer.HasInternetConnection(3);
 
                     //refresh conf
                     conf = Configuration.DeserializeConfig();
@@ -823,9 +823,9 @@ namespace BrivaLio
             Logger.Info("Reregistering..");
             // Clearing both flags makes the next register and conf checks create a new roaming
             // client and look up the agent again, even though values are stored.
-            allwaysCheckRomaingClientRegisterOnStartup = false;
+            checkedRoamingClientRegisterOnStartup = false;
             CheckApiRegister(true);
-            allwaysCheckRomaingClientAgentOnStartup = false;
+            checkedRoamingClientAgentOnStartup = false;
             CheckApiConf(true);
         }
 

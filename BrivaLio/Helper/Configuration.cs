@@ -80,9 +80,9 @@ namespace BrivaLio.Helper
                         if (cachedItem == null)
                             throw new Exception();
                     }
-                    catch (Exception existsept)
+                    catch (Exception fileException)
                     {
-                        Logger.Error(existsept.GetAllMessages());
+                        Logger.Error(fileException.GetAllMessages());
                         try
                         {
                             Logger.Info("Loading backuped Config.json");
@@ -93,7 +93,7 @@ namespace BrivaLio.Helper
                         catch (Exception backupExcept)
                         {
                             Logger.Error(backupExcept.GetAllMessages());
-                            Logger.Error(existsept.GetAllMessages());
+                            Logger.Error(fileException.GetAllMessages());
 
                             try
                             {
@@ -106,7 +106,7 @@ namespace BrivaLio.Helper
                             catch (Exception tempException)
                             {
                                 Logger.Error(tempException.GetAllMessages());
-                                throw existsept;
+                                throw fileException;
                             }
                         }
                     }

@@ -19,7 +19,7 @@ namespace BrivaLio.Helper
         public static bool IsStopingService = false;
         static Mutex mutexInternetCheck = new Mutex();
 
-        public static bool HasInternetConnectionAsync(int retryCnt)
+        public static bool HasInternetConnection(int retryCnt)
         {
             for (int i = 0; i < retryCnt; i++)
             {

@@ -30,8 +30,8 @@ namespace BrivaLio.Helper
             {
                 try
                 {
-                    using (var cancellationToken = new CancellationTokenSource())
-                    using (var server = new PipeServer(pipeName, cancellationToken.Token, connectTimeout, readWriteTimeout, maxInstanceCount))
+                    using (var cancellationTokenSource = new CancellationTokenSource())
+                    using (var server = new PipeServer(pipeName, cancellationTokenSource.Token, connectTimeout, readWriteTimeout, maxInstanceCount))
                     {
                         server.WaitForConnection();
 
@@ -153,12 +153,12 @@ namespace BrivaLio.Helper
         {
             var clientName = "minedex_" + Guid.NewGuid().ToString();
 
-            using (var cancellationToken = new CancellationTokenSource())
+            using (var cancellationTokenSource = new CancellationTokenSource())
             {
                 // the only purpose of writing to server is 
                 // to create new instance of PipeServer.WaitForConnection function
                 // This connection is immediately closed
-                using (var ipcclient = new PipeClient(masterPipeName, cancellationToken.Token, ".", connectTimeout: connectTimeout, readWriteTimeout: readWriteTimeout))
+                using (var ipcclient = new PipeClient(masterPipeName, cancellationTokenSource.Token, ".", connectTimeout: connectTimeout, readWriteTimeout: readWriteTimeout))
                 {
                     ipcclient.WriteString("open " + clientName);
                 }
@@ -172,7 +172,7 @@ namespace BrivaLio.Helper
                     Thread.Sleep(100);
                     try
                     {
-                        using (var ipcclient = new PipeClient(clientName, cancellationToken.Token, ".", connectTimeout: connectTimeout, readWriteTimeout: readWriteTimeout))
+                        using (var ipcclient = new PipeClient(clientName, cancellationTokenSource.Token, ".", connectTimeout: connectTimeout, readWriteTimeout: readWriteTimeout))
                         {
                             tryCountVar = 0;
                             try

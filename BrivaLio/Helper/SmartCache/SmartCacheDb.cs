@@ -395,18 +395,18 @@ namespace BrivaLio.Helper.SmartCache
                 // Returns the next queued statement after the given id as "id\ncontent", or null
                 // when none is left; callers pass the last id they received.
                 command.CommandText = $"select id,sql from SmartCacheSql where id>{from} limit 1";
-                SQLiteDataReader sql = command.ExecuteReader();
+                SQLiteDataReader reader = command.ExecuteReader();
 
-                if (!sql.HasRows)
+                if (!reader.HasRows)
                 {
-                    sql.Close();
+                    reader.Close();
                     return null;
                 }
 
-                sql.Read();
-                long id = sql.GetInt64(0);
-                string c = sql.GetString(1);
-                sql.Close();
+                reader.Read();
+                long id = reader.GetInt64(0);
+                string c = reader.GetString(1);
+                reader.Close();
 
                 return $"{id}\n{c}";
             }
@@ -417,18 +417,18 @@ namespace BrivaLio.Helper.SmartCache
             using (SQLiteCommand command = this.connection.CreateCommand())
             {
                 command.CommandText = "select max(id) from SmartCacheSql";
-                SQLiteDataReader sql = command.ExecuteReader();
+                SQLiteDataReader reader = command.ExecuteReader();
 
                 long max = 0;
                 // max(id) over an empty table yields one null row, which leaves max at 0.
-                while (sql.Read())
+                while (reader.Read())
                 {
-                    if (!sql.IsDBNull(0))
-                        max = sql.GetInt64(0);
+                    if (!reader.IsDBNull(0))
+                        max = reader.GetInt64(0);
                 }
 
-                sql.Read();
-                sql.Close();
+                reader.Read();
+                reader.Close();
                 return max;
             }
         }
@@ -438,15 +438,15 @@ namespace BrivaLio.Helper.SmartCache
             using (SQLiteCommand command = this.connection.CreateCommand())
             {
                 command.CommandText = $"select id,fqdn,ipv4,ipv6 from SmartCache";
-                SQLiteDataReader sql = command.ExecuteReader();
+                SQLiteDataReader reader = command.ExecuteReader();
 
                 var items = new List<SmartCacheItem>();
-                while (sql.Read())
+                while (reader.Read())
                 {
-                    long id = sql.GetInt64(0);
-                    string fqdn = sql.GetString(1);
-                    string ipv4 = sql.IsDBNull(2) ? null : sql.GetString(2);
-                    string ipv6 = sql.IsDBNull(3) ? null : sql.GetString(3);
+                    long id = reader.GetInt64(0);
+                    string fqdn = reader.GetString(1);
+                    string ipv4 = reader.IsDBNull(2) ? null : reader.GetString(2);
+                    string ipv6 = reader.IsDBNull(3) ? null : reader.GetString(3);
 
                     items.Add(new SmartCacheItem
                     {
@@ -457,7 +457,7 @@ namespace BrivaLio.Helper.SmartCache
                     });
                 }
 
-                sql.Close();
+                reader.Close();
 
                 return items;
             }
