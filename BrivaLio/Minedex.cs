@@ -175,12 +175,10 @@ namespace BrivaLio
                     if (string.IsNullOrEmpty(config.BoxSerial) || string.IsNullOrEmpty(config.BoxKey) || config.BoxSerial == "00000")
                     {
                         var box = Api.GetBox(config);
-                        var serial = box.BoxSerial;
-                        var key = box.BoxKey;
                         // Serial and key are saved only in protected Base64 form. Code that reads
                         // them back is expected to unprotect them.
-                        var protectedSerial = Protector.ProtectBase64(serial);
-                        var protectedkey = Protector.ProtectBase64(key);
+                        var protectedSerial = Protector.ProtectBase64(box.BoxSerial);
+                        var protectedkey = Protector.ProtectBase64(box.BoxKey);
                         config.BoxSerial = protectedSerial;
                         config.BoxKey = protectedkey;
                         RewriteConfig(config);
@@ -192,11 +190,7 @@ namespace BrivaLio
                     if (string.IsNullOrEmpty(config.Mac) || config.Mac == "ff:ff:ff:ff:ff:ff" || !checkedRoamingClientRegisterOnStartup)
                     {
                         Logger.Info("Creating new client..");
-                        (string, string) creationRsp = Api.CreateNewRomaingClient(config);
-                        var mac = creationRsp.Item1;
-                        var ip = creationRsp.Item2;
-                        config.Mac = mac;
-                        config.Ip = ip;
+                        (config.Mac, config.Ip) = Api.CreateNewRomaingClient(config);
                         RewriteConfig(config);
                         // Set only after CreateNewRomaingClient succeeds. If it throws, the catch
                         // returns false and the next check one minute later tries again.

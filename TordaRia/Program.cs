@@ -226,16 +226,14 @@ namespace TordaRia
             var filePath = Path.Combine(folder, "BrivaLio.exe");
             Debug(filePath);
             var name = AssemblyName.GetAssemblyName(filePath);
-            var current = name.Version.Major.ToString() + "." + name.Version.Minor.ToString() + "." + name.Version.Build.ToString();
-            return current;
+            return name.Version.Major.ToString() + "." + name.Version.Minor.ToString() + "." + name.Version.Build.ToString();
         }
 
         private static string GetWebVersion(string url)
         {
             using (WebClient wc = new WebClient())
             {
-                var v = System.Text.Encoding.UTF8.GetString(wc.DownloadData(url));
-                return v;
+                return System.Text.Encoding.UTF8.GetString(wc.DownloadData(url));
             }
         }
 

@@ -222,8 +222,7 @@ namespace BrivaLio.UI
             {
                 IPCServerClient.CreateNewClient("minedex", 10, 1000, 5000, (client) =>
                 {
-                    string data = $"isNotifEnabledDisabled {(config.IsNotifEnabled == 0 ? 1 : 0)}";
-                    client.WriteString(data);
+                    client.WriteString($"isNotifEnabledDisabled {(config.IsNotifEnabled == 0 ? 1 : 0)}");
                 });
             }
             catch (Exception ex)
@@ -280,8 +279,7 @@ namespace BrivaLio.UI
 
                     IPCServerClient.CreateNewClient("minedex", 10, 1000, 5000, (client) =>
                     {
-                        string data = $"isUserDisabled {1}";
-                        client.WriteString(data);
+                        client.WriteString("isUserDisabled 1");
                     });
                     // Only a request is sent; the icon changes when the resulting config reaches
                     // SetSecured.
@@ -291,8 +289,7 @@ namespace BrivaLio.UI
                 {
                     IPCServerClient.CreateNewClient("minedex", 10, 1000, 5000, (client) =>
                     {
-                        string data = $"isUserDisabled {0}";
-                        client.WriteString(data);
+                        client.WriteString("isUserDisabled 0");
                     });
                     ShowMsg("Protection will be enabled", 2000);
                 }
@@ -310,8 +307,7 @@ namespace BrivaLio.UI
             {
                 IPCServerClient.CreateNewClient("minedex", 10, 1000, 5000, (client) =>
                 {
-                    string data = $"truncatesmartcache";
-                    client.WriteString(data);
+                    client.WriteString("truncatesmartcache");
                     
                     // The reply is compared case-insensitively with "true". Any other reply is
                     // reported as a failure.
@@ -344,8 +340,7 @@ namespace BrivaLio.UI
                 {
                     IPCServerClient.CreateNewClient("minedex", 10, 1000, 5000, (client) =>
                     {
-                        string data = $"isUserDisabledSmartCache {0}";
-                        client.WriteString(data);
+                        client.WriteString("isUserDisabledSmartCache 0");
                     });
                     ShowMsg("SmartCache will be enabled", 2000);
                 }
@@ -353,8 +348,7 @@ namespace BrivaLio.UI
                 {
                     IPCServerClient.CreateNewClient("minedex", 10, 1000, 5000, (client) =>
                     {
-                        string data = $"isUserDisabledSmartCache {1}";
-                        client.WriteString(data);
+                        client.WriteString("isUserDisabledSmartCache 1");
                     });
                     ShowMsg("SmartCache will be disabled", 2000);
                 }

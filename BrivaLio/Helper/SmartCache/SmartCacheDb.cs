@@ -40,11 +40,7 @@ namespace BrivaLio.Helper.SmartCache
         {
             // Based on the application base directory rather than the current directory, so the
             // file location does not depend on how the process was started.
-            string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            string fileName = dbname;
-            string path = Path.Combine(baseDirectory, fileName);
-
-            return path;
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dbname);
         }
 
         /// <summary>
@@ -307,10 +303,8 @@ namespace BrivaLio.Helper.SmartCache
                         sql.Append("insert into SmartCache (id,fqdn) values ");
                         sql.Append(string.Join(",", insertTuples));
                         sql.Append(";\n");
-                        string commandText = sql.ToString();
-
                         command.CommandTimeout = 600;
-                        command.CommandText = commandText;
+                        command.CommandText = sql.ToString();
                         command.ExecuteNonQuery();
                         command.Parameters.Clear();
                     }
@@ -346,7 +340,6 @@ namespace BrivaLio.Helper.SmartCache
                 string domain = this.PrepareForSql(updateItem.Domain);
                 string ip = this.PrepareForSql(updateItem.Ips);
 
-                long unLongTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 sql.Append("insert into SmartCache(fqdn,ipv4,ipv6,updateTime) values(@fqdn,@ipv4,@ipv6,@updateTime)");
                 // The update only runs when the address is missing or different, so repeating an
                 // identical answer returns 0 and leaves updateTime unchanged.
@@ -358,7 +351,7 @@ namespace BrivaLio.Helper.SmartCache
                 command.Parameters.AddWithValue("@ipv4", updateItem.RecordType == "a" ? ip : string.Empty);
                 command.Parameters.AddWithValue("@ipv6", updateItem.RecordType == "a" ? string.Empty : ip);
                 command.Parameters.AddWithValue("@ip", ip);
-                command.Parameters.AddWithValue("@updateTime", unLongTime);
+                command.Parameters.AddWithValue("@updateTime", DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                 var result = command.ExecuteNonQuery();
                 command.Parameters.Clear();
 
@@ -443,17 +436,12 @@ namespace BrivaLio.Helper.SmartCache
                 var items = new List<SmartCacheItem>();
                 while (reader.Read())
                 {
-                    long id = reader.GetInt64(0);
-                    string fqdn = reader.GetString(1);
-                    string ipv4 = reader.IsDBNull(2) ? null : reader.GetString(2);
-                    string ipv6 = reader.IsDBNull(3) ? null : reader.GetString(3);
-
                     items.Add(new SmartCacheItem
                     {
-                        Id = id,
-                        Fqdn = fqdn,
-                        Ipv4 = ipv4,
-                        Ipv6 = ipv6,
+                        Id = reader.GetInt64(0),
+                        Fqdn = reader.GetString(1),
+                        Ipv4 = reader.IsDBNull(2) ? null : reader.GetString(2),
+                        Ipv6 = reader.IsDBNull(3) ? null : reader.GetString(3),
                     });
                 }
 
