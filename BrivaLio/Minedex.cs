@@ -80,8 +80,8 @@ namespace BrivaLio
             try
             {
                 DnsServer.IsStopingService = false;
-                var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config.json");
-                var path2 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config.json.backup");
+                var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Configuration.Filename);
+                var path2 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Configuration.FilenameBackup);
                 if (!File.Exists(path) && !File.Exists(path2))
                 {
                     Logger.Error("Config.json config file not found");
@@ -507,7 +507,7 @@ namespace BrivaLio
                         if (needRestartMinedex)
                         {
                             Logger.Info("Minedex.exe will restart again");
-                            ProcessManager.KillAllProcess("Minedex.exe");
+                            ProcessManager.KillAllProcess(ProcessManager.ProcessMinedexName);
                         }
                         if (needCheckLocalNet)
                         {
@@ -829,10 +829,10 @@ namespace BrivaLio
             try
             {
                 Logger.Info("starting delete agent");
-                var receivedConfigPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config.json");
+                var receivedConfigPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Configuration.Filename);
                 // Overwrites the local Config.json with the copy from the parent folder before the
                 // agent serial is read, so the delete uses that configuration.
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..\\", "Config.json"), receivedConfigPath, true);
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..\\", Configuration.Filename), receivedConfigPath, true);
                 var conf = Configuration.DeserializeConfig();
                 if(string.IsNullOrEmpty(conf.AgentSerial) || conf.AgentSerial == "00000")
                 {

@@ -223,7 +223,7 @@ namespace TordaRia
 
         private static string GetCurrentVersion(string folder)
         {
-            var filePath = Path.Combine(folder, "BrivaLio.exe");
+            var filePath = Path.Combine(folder, BrivaLioName);
             Debug(filePath);
             var name = AssemblyName.GetAssemblyName(filePath);
             return name.Version.Major.ToString() + "." + name.Version.Minor.ToString() + "." + name.Version.Build.ToString();

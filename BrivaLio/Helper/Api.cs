@@ -62,7 +62,7 @@ namespace BrivaLio.Helper
         public static void Metrics(Config conf)
         {
             var body = Body(conf, "group_a");
-            body["metrics"] = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", Configuration.MetricsFileName));
+            body["metrics"] = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ProcessManager.TempFolder, Configuration.MetricsFileName));
             Read(Post("/agent/metrics", body));
         }
 

@@ -99,7 +99,7 @@ namespace BrivaLio.Helper
                             {
                                 Logger.Info("Loading backuped temp Config.json");
                                 cachedItem = JsonConvert.DeserializeObject<Config>(File.ReadAllText(
-                                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", Filename)));
+                                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ProcessManager.TempFolder, Filename)));
                                 if (cachedItem == null)
                                     throw new Exception();
                             }
@@ -253,7 +253,7 @@ namespace BrivaLio.Helper
                 }
                 lines = lines + $"ssl_blockpage_ips=" + useSslBlockIps;
 
-                var dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp");
+                var dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ProcessManager.TempFolder);
                 if (!Directory.Exists(dir))
                 {
                     Directory.CreateDirectory(dir);
@@ -370,7 +370,7 @@ cache {
     {dropaaaa}
     forward . {origDnsServersWithPort} {settingForward}
 }}";
-                var dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp");
+                var dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ProcessManager.TempFolder);
                 if (!Directory.Exists(dir))
                 {
                     Directory.CreateDirectory(dir);
@@ -406,7 +406,7 @@ cache {
                 mutex.WaitOne();
 
                 Config config = new Config();
-                string full = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", MinedexFilename);
+                string full = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ProcessManager.TempFolder, MinedexFilename);
                 string[] lines = File.ReadAllLines(full);
                 config.DontTouchDomains = findLine(lines, "dont_touch_domains");
                 config.DontTouchIps = findLine(lines, "dont_touch_ips");

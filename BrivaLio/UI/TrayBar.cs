@@ -220,7 +220,7 @@ namespace BrivaLio.UI
         {
             try
             {
-                IPCServerClient.CreateNewClient("minedex", 10, 1000, 5000, (client) =>
+                IPCServerClient.CreateNewClient(Minedex.PIPENAME, 10, 1000, 5000, (client) =>
                 {
                     client.WriteString($"isNotifEnabledDisabled {(config.IsNotifEnabled == 0 ? 1 : 0)}");
                 });
@@ -277,7 +277,7 @@ namespace BrivaLio.UI
                         }
                     }
 
-                    IPCServerClient.CreateNewClient("minedex", 10, 1000, 5000, (client) =>
+                    IPCServerClient.CreateNewClient(Minedex.PIPENAME, 10, 1000, 5000, (client) =>
                     {
                         client.WriteString("isUserDisabled 1");
                     });
@@ -287,7 +287,7 @@ namespace BrivaLio.UI
                 }
                 else
                 {
-                    IPCServerClient.CreateNewClient("minedex", 10, 1000, 5000, (client) =>
+                    IPCServerClient.CreateNewClient(Minedex.PIPENAME, 10, 1000, 5000, (client) =>
                     {
                         client.WriteString("isUserDisabled 0");
                     });
@@ -305,7 +305,7 @@ namespace BrivaLio.UI
         {
             try
             {
-                IPCServerClient.CreateNewClient("minedex", 10, 1000, 5000, (client) =>
+                IPCServerClient.CreateNewClient(Minedex.PIPENAME, 10, 1000, 5000, (client) =>
                 {
                     client.WriteString("truncatesmartcache");
                     
@@ -338,7 +338,7 @@ namespace BrivaLio.UI
             {
                 if (this.isUserDisabledSmartCache == true)
                 {
-                    IPCServerClient.CreateNewClient("minedex", 10, 1000, 5000, (client) =>
+                    IPCServerClient.CreateNewClient(Minedex.PIPENAME, 10, 1000, 5000, (client) =>
                     {
                         client.WriteString("isUserDisabledSmartCache 0");
                     });
@@ -346,7 +346,7 @@ namespace BrivaLio.UI
                 }
                 else
                 {
-                    IPCServerClient.CreateNewClient("minedex", 10, 1000, 5000, (client) =>
+                    IPCServerClient.CreateNewClient(Minedex.PIPENAME, 10, 1000, 5000, (client) =>
                     {
                         client.WriteString("isUserDisabledSmartCache 1");
                     });
